@@ -678,7 +678,7 @@ namespace MorphoPath
                 throw new ArgumentException("spacing doit être >= line_w / 2 et cell >= 1 mm");
             if (P.Zamp != 0 && !(Math.Abs(P.Zlen) > 0)) throw new ArgumentException("zlen non nul quand zamp != 0");
             // Parsing here reports unknown motif names before any layer is built.
-            var walls = Parse(P.Wall, Walls), fills = Parse(P.Fill, Fills);
+            var walls = Parse(P.Wall, Walls); var fills = Parse(P.Fill, Fills);
             // Couches indépendantes les unes des autres : calculées en
             // parallèle, puis concaténées en commençant chaque couche par
             // l'outil déjà en place.
