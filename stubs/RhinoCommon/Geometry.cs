@@ -82,12 +82,11 @@ namespace Rhino.Geometry
         public int A, B, C, D;
         public MeshFace(int a, int b, int c) : this(a, b, c, c) { }
         public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
-        public bool IsQuad { get { return C != D; } }
-        // Un quadrilatère compte comme deux triangles.
+        // Un quadrilatère compte comme deux triangles (un triangle répète C en D).
         internal IEnumerable<int[]> Triangles()
         {
             yield return new[] { A, B, C };
-            if (IsQuad) yield return new[] { A, C, D };
+            if (C != D) yield return new[] { A, C, D };
         }
     }
 
