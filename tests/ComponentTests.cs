@@ -14,7 +14,7 @@ namespace MorphoPath.Tests
     // Les composants créés, branchés et résolus comme le départ (example/) le fait.
     public class ComponentTests
     {
-        static Mesh Build(IEnumerable<Point3d> pts, IEnumerable<MeshFace> faces)
+        static Mesh MeshOf(IEnumerable<Point3d> pts, IEnumerable<MeshFace> faces)
         {
             var m = new Mesh();
             m.Vertices.AddVertices(pts);
@@ -23,7 +23,7 @@ namespace MorphoPath.Tests
         }
         static Mesh Box(double sx, double sy, double sz)
         {
-            return Build(Enumerable.Range(0, 8).Select(i => new Point3d((i & 1) * sx, (i >> 1 & 1) * sy, (i >> 2) * sz)),
+            return MeshOf(Enumerable.Range(0, 8).Select(i => new Point3d((i & 1) * sx, (i >> 1 & 1) * sy, (i >> 2) * sz)),
                          new[] { new MeshFace(0, 2, 3, 1), new MeshFace(4, 5, 7, 6), new MeshFace(0, 1, 5, 4),
                                  new MeshFace(2, 6, 7, 3), new MeshFace(0, 4, 6, 2), new MeshFace(1, 3, 7, 5) });
         }
@@ -31,14 +31,14 @@ namespace MorphoPath.Tests
         static Mesh Tube(double R, double r, double h, int n)
         {
             Func<int, int, int> v = (ring, k) => ring * n + k % n;
-            return Build(Enumerable.Range(0, 4 * n).Select(i => new Point3d((i < 2 * n ? R : r) * Math.Cos(2 * Math.PI * i / n),
+            return MeshOf(Enumerable.Range(0, 4 * n).Select(i => new Point3d((i < 2 * n ? R : r) * Math.Cos(2 * Math.PI * i / n),
                                                                             (i < 2 * n ? R : r) * Math.Sin(2 * Math.PI * i / n), i / n % 2 * h)),
                          Enumerable.Range(0, n).SelectMany(k => new[] {
                              new MeshFace(v(0, k), v(0, k + 1), v(1, k + 1), v(1, k)), new MeshFace(v(2, k), v(3, k), v(3, k + 1), v(2, k + 1)),
                              new MeshFace(v(1, k), v(1, k + 1), v(3, k + 1), v(3, k)), new MeshFace(v(0, k), v(2, k), v(2, k + 1), v(0, k + 1)) }));
         }
         // Une paroi verticale seule : ouverte, ses sections ne se ferment pas.
-        static Mesh Open() { return Build(new[] { new Point3d(0, 0, 0), new Point3d(9, 0, 0), new Point3d(9, 0, 2), new Point3d(0, 0, 2) }, new[] { new MeshFace(0, 1, 2, 3) }); }
+        static Mesh Open() { return MeshOf(new[] { new Point3d(0, 0, 0), new Point3d(9, 0, 0), new Point3d(9, 0, 2), new Point3d(0, 0, 2) }, new[] { new MeshFace(0, 1, 2, 3) }); }
 
         sealed class BrepGoo : IGH_GeometricGoo { public object ScriptVariable() { return new Brep(); } }
 

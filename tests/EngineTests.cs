@@ -10,7 +10,7 @@ namespace MorphoPath.Tests
 {
     public class EngineTests
     {
-        internal static List<V2> Square(double x0, double y0, double s)
+        static List<V2> Square(double x0, double y0, double s)
         {
             return new List<V2> { new V2(x0, y0), new V2(x0 + s, y0), new V2(x0 + s, y0 + s), new V2(x0, y0 + s) };
         }

@@ -46,9 +46,9 @@ namespace Grasshopper.Kernel.Data
 {
     public class GH_Path
     {
-        public readonly int[] Indices;
-        public GH_Path(params int[] indices) { Indices = indices; }
-        public override string ToString() { return "{" + string.Join(";", Indices) + "}"; }
+        private readonly int[] indices;
+        public GH_Path(params int[] indices) { this.indices = indices; }
+        public override string ToString() { return "{" + string.Join(";", indices) + "}"; }
     }
 }
 

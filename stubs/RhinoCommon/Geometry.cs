@@ -160,7 +160,7 @@ namespace Rhino.Geometry
             }
             bool changed = pts.Count < Points.Count;
             Points = pts;
-            Owner?.Faces.Remap(i => map[i]);
+            Owner.Faces.Remap(i => map[i]);
             return changed;
         }
     }
