@@ -294,7 +294,7 @@ namespace MorphoPath
       bb = mesh.GetBoundingBox(true);
       // The layer estimate is checked before slicing, so an object in the wrong units fails fast:
       // 500 mm at 0.2 mm is 2500 layers, over the 2000 limit.
-      int est = (int)(bb.Diagonal.Z / ms.P.LayerH);
+      int est = (int)(bb.Diagonal.Z / ms.P.LayerH + 1e-9);
       string size = bb.Diagonal.X.ToString("F0") + " x " + bb.Diagonal.Y.ToString("F0") + " x " + bb.Diagonal.Z.ToString("F0") + " mm";
       if (est > MaxLayers)
       { Message = size; Fail("Objet de " + size + " = " + est + " couches (max " + MaxLayers + "). Donne une hauteur imprimable à l'entrée Height (ex. 80) ou vérifie les unités du document."); return; }
@@ -351,8 +351,9 @@ namespace MorphoPath
       double dx = P.BedCx - bb.Center.X, dy = P.BedCy - bb.Center.Y;
       var layers = new List<Layer>();
       // Truncates, so a partial top layer is dropped: 10.05 mm at 0.2 mm gives 50 layers. Under
-      // one layer height gives none, and the all-empty check below then warns.
-      int n = (int)((bb.Max.Z - bb.Min.Z) / h);
+      // one layer height gives none, and the all-empty check below then warns. The 1e-9 keeps a
+      // whole top layer that the division leaves just under: 9.6 / 0.2 = 47.999... gives 48.
+      int n = (int)((bb.Max.Z - bb.Min.Z) / h + 1e-9);
       for (int i = 0; i < n; i++)
       {
         // Each section is cut halfway through its layer, h * (i + 0.5) above the box minimum, away

@@ -147,6 +147,8 @@ namespace MorphoPath.Tests
             var t = Solve(Tube(20, 12, 30, 16), "Height=3");
             Assert.Equal("15 couches | 4 x 4 x 3 mm", t.Slicer.Message);
             Assert.Equal(30, Canvas.Data(t.Slicer, "S").Count);
+            // 9,6 / 0,2 tombe juste sous 48 : la couche du haut, entière, reste.
+            Assert.Equal(48, Item<LayerSet>(Solve(Box(10, 10, 9.6)).Slicer, "L").Layers.Count);
         }
 
         [Fact]
