@@ -982,7 +982,7 @@ namespace MorphoPath
             // 116.
             int count = sections.Sum(t => (t.Length - 1) * sides * 2 + 2 * (sides - 2));
             // leaveOpen keeps the caller's stream open after the writer is disposed.
-            using (var bw = new BinaryWriter(stream, System.Text.Encoding.ASCII, leaveOpen: true))
+            using (var bw = new BinaryWriter(stream, Encoding.ASCII, leaveOpen: true))
             {
                 // The binary STL header must be exactly 80 bytes.
                 bw.Write(Encoding.ASCII.GetBytes("MorphoPath filament STL".PadRight(80)));
