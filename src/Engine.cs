@@ -440,11 +440,11 @@ namespace MorphoPath
                 return new List<List<V3>> { pl };
             }
             // The sampling step is Period/12, clamped to 0.25–1 mm: Period 6 gives 0.5 mm.
-            double h; var pts = Resample(poly, Math.Max(0.25, Math.Min(1, P.Period / 12)), out h);
+            double perimeter; var pts = Resample(poly, Math.Max(0.25, Math.Min(1, P.Period / 12)), out perimeter);
             int nstep = pts.Count;
             // A whole number of cycles lets every periodic motif close without a seam. A 100 mm
             // perimeter at Period 6 gives 17 cycles of about 5.88 mm.
-            int cycles = Math.Max(1, (int)Math.Round(h / P.Period));
+            int cycles = Math.Max(1, (int)Math.Round(perimeter / P.Period));
             // Only braid prints several strands, each a full loop.
             int nstr = names.Contains("braid") ? Math.Max(1, P.Strands) : 1;
             // Amp 0 would divide by zero in the width term; the offset is 0 then anyway.
