@@ -156,11 +156,11 @@ namespace MorphoPath
                 for (int b = 0; b < n; b++) Bands[b] = new List<double[]>();
                 foreach (var e in edges)
                 {
-                    int a = Band(Math.Min(e[1], e[3])), z = Band(Math.Max(e[1], e[3]));
+                    int b0 = Band(Math.Min(e[1], e[3])), b1 = Band(Math.Max(e[1], e[3]));
                     // e[4] is the first band the edge is filed in. Clip uses it to handle an edge
                     // once, although it sits in every band its y span covers.
-                    e[4] = a;
-                    for (int b = a; b <= z; b++) Bands[b].Add(e);
+                    e[4] = b0;
+                    for (int b = b0; b <= b1; b++) Bands[b].Add(e);
                 }
             }
             /// <summary>
@@ -179,7 +179,7 @@ namespace MorphoPath
             var runs = new List<List<V3>>();
             var cur = new List<V3>();
             var ts = new List<double>();
-            bool visible = false, inside = false;
+            bool tested = false, inside = false;
             for (int s = 0; s + 1 < line.Count; s++)
             {
                 var a = line[s]; var b = line[s + 1];
@@ -213,13 +213,13 @@ namespace MorphoPath
                 // interior crossing, a hit at an end, a parallel edge, or no test done yet on this
                 // polyline. Otherwise the whole segment lies on the side found for the previous
                 // one.
-                bool need = vertex || ts.Count > 2 || !visible;
+                bool need = vertex || ts.Count > 2 || !tested;
                 for (int i = 0; i + 1 < ts.Count; i++)
                 {
                     double t0 = ts[i], t1 = ts[i + 1];
                     if (t1 - t0 < 1e-9) continue;
                     double tm = 0.5 * (t0 + t1);
-                    if (need) { inside = Inside(px + dx * tm, py + dy * tm, polys); visible = true; }
+                    if (need) { inside = Inside(px + dx * tm, py + dy * tm, polys); tested = true; }
                     if (inside)
                     {
                         // A run opens at the entry of the first inside interval and grows across
