@@ -904,8 +904,6 @@ namespace MorphoPath
 
         // ---- STL du filament : un tube à sides faces par trajet ----
 
-        // tool : null = tous les outils.
-
         private static double[][] Rings(List<P4> pts, int sides)
         {
             int n = pts.Count;
@@ -955,6 +953,7 @@ namespace MorphoPath
             bw.Write((ushort)0);
         }
 
+        // tool : null = tous les outils.
         public static List<double[][]> TubeRings(List<ToolPath> paths, int? tool = null, int sides = 6)
         {
             var sections = new List<double[][]>();
